@@ -1,0 +1,29 @@
+namespace Room
+{
+    public enum ReceiveMessageType : byte
+    {
+        Join,
+        MovePlayer,
+        EnvironmentDamage,
+        PlayerTool,
+        PlayerAnimation,
+        PlayerDamage,
+        PlayerHeal,
+        NoMovePlayer,
+        PlayerRespawn,
+        MobDamage,
+        CreateBuilding,
+        BuildingDamage,
+        CreateClan,
+        JoinClan,
+        AcceptClan,
+        LeaveClan,
+        DestroyClan,
+        ChatMessage,
+        MobAnimation,
+        CreateBullet,
+        GetPing,
+        ChangeAbilitys,
+        Reconnect,
+    }
+}
