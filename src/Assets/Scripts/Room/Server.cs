@@ -570,7 +570,7 @@ namespace Room
                             float dist_x;
                             float dist_y;
                             int index = 0;
-                            Server.sendBuffer[index++] = (byte)ReceiveMessageType.PlayerMove;
+                            Server.sendBuffer[index++] = (byte)SendMessageType.Move;
                             int playersLength = 0;
                             index = 5;
                             foreach (Player pl in Server.Players.Values)
@@ -634,7 +634,7 @@ namespace Room
                             float dist_x;
                             float dist_y;
                             int index = 0;
-                            Server.sendBuffer[index++] = (byte)ReceiveMessageType.PlayerMove;
+                            Server.sendBuffer[index++] = (byte)SendMessageType.Move;
                             int playersLength = 0;
                             index = 5;
                             foreach (Player pl in Server.Players.Values)

@@ -130,7 +130,7 @@ public class Boss_Ghost : Room.World_.Mobs_.Mob
 
                 float fllightTime = Vector2.Distance(Transform.position, enemy.Transform.position) / 40f;
                 yield return new WaitForSeconds(fllightTime);
-                enemy?.TakeDamage(Strength, Transform.position);
+                enemy?.TakeDamage(Strength, Transform.position, -1);
 
 
                 yield return new WaitForSeconds(0.5f - fllightTime);

@@ -74,7 +74,7 @@ public class Boss_Golem : Room.World_.Mobs_.Mob
             yield return new WaitForSeconds(2f);
             if (Health < MaxHealth)
             {
-                Server.SendMobDamage(ID, -HealValue, Transform.position, 0);
+                Server.SendMobDamage(ID, -HealValue, Transform.position, 0, -1);
             }
         }
     }
