@@ -396,7 +396,7 @@ namespace Room
                     {
                         clanLength += Encoding.UTF8.GetBytes(clan.Name).Length + 4 * clan.Members.Count + 16;
                     }
-                    int messageLength = 29 + Players.Count * (40 + CharacterAbilities.DataSize) + nicknamesLength + World.BufferSize + buildingsLength + clanLength;
+                    int messageLength = 33 + Players.Count * (40 + CharacterAbilities.DataSize) + nicknamesLength + World.BufferSize + buildingsLength + clanLength;
                     int index = 0;
                     Server.sendBuffer[index++] = 0;
                     index = Server.CopyBuffer(BitConverter.GetBytes(player.ID), Server.sendBuffer, index);
@@ -1294,7 +1294,7 @@ namespace Room
             {
                 clanLength += Encoding.UTF8.GetBytes(clan.Name).Length + 4 * clan.Members.Count + 16;
             }
-            int messageLength = 17 + Players.Count * (36 + CharacterAbilities.DataSize) + nicknamesLength + World.BufferSize + buildingsLength + clanLength;
+            int messageLength = 21 + Players.Count * (40 + CharacterAbilities.DataSize) + nicknamesLength + World.BufferSize + buildingsLength + clanLength;
             int index = 0;
             Server.sendBuffer[index++] = 32;
             index = Server.CopyBuffer(BitConverter.GetBytes(Server.Players.Count), Server.sendBuffer, index);
