@@ -56,6 +56,11 @@ namespace Room.Tests
             }
         }
 
+        private static int spots;
+
+        /// <summary>A place of its own outside the world, more than 30 units from any other, where no mob looks.</summary>
+        public static Vector2 Spot() => new Vector2(-100f - 50f * ++spots, -100f);
+
         /// <summary>Steps the frame loop through that much world time.</summary>
         public static void Run(float seconds)
         {
@@ -244,6 +249,24 @@ namespace Room.Tests
             Reader joined = Expect(0);
             ID = joined.Int();
             return joined;
+        }
+
+        /// <summary>A new player, joined and moved to a spot of its own.</summary>
+        public static Client Player(string nickname = "player")
+        {
+            Client client = Tcp();
+            client.Join(nickname);
+            client.MoveTo(Scene.Spot());
+            return client;
+        }
+
+        public Vector3 Position => Server.Players[ID].Character.Transform.position;
+
+        /// <summary>Moves this player (MovePlayer, standing still) and steps until the server has it there.</summary>
+        public void MoveTo(Vector2 position)
+        {
+            Send(1, ID, position.x, position.y, 0f, 0f, 0f);
+            Scene.Until(() => (Vector2)Position == position, "the move");
         }
 
         public void Dispose()

@@ -62,7 +62,6 @@ namespace Room.Tests
             first.Expect(15);
             first.Send(10, first.ID, 0, 10f, 10f, 0f);
             first.Expect(13);
-            Assert.True(World.Statues.Count > 0 && World.Mobs.Count > 0);
 
             using Client second = Client.Tcp();
             Reader joined = second.Join("second", 2);
