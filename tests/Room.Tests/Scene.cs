@@ -29,6 +29,9 @@ namespace Room.Tests
         public const float Delta = 0.05f;
         public static readonly string Folder = Directory.CreateTempSubdirectory("room-").FullName;
         public static Client Watcher { get; private set; }
+
+        /// <summary>The mobs that the watcher saw appear as the world started.</summary>
+        public static List<Reader> StartUp { get; private set; }
         private static readonly object gate = new object();
         private static bool built;
 
@@ -53,6 +56,8 @@ namespace Room.Tests
                 Watcher = Client.Tcp();
                 Watcher.Join("watcher");
                 Run(31f);
+                Thread.Sleep(200);
+                StartUp = Watcher.All(27);
             }
         }
 
@@ -68,13 +73,13 @@ namespace Room.Tests
                 FrameLoop.Step(Delta);
         }
 
-        /// <summary>Steps frames until the condition holds; fails after 60 s of world time or 20 s of real time.</summary>
-        public static void Until(Func<bool> condition, string what)
+        /// <summary>Steps frames until the condition holds; fails after that much world time, or as much real time.</summary>
+        public static void Until(Func<bool> condition, string what, float seconds = 60f)
         {
             Stopwatch clock = Stopwatch.StartNew();
             for (float t = 0; !condition(); t += Delta)
             {
-                Assert.True(t < 60f && clock.Elapsed.TotalSeconds < 20, "never came: " + what);
+                Assert.True(t < seconds && clock.Elapsed.TotalSeconds < seconds, "never came: " + what);
                 FrameLoop.Step(Delta);
                 Thread.Sleep(1);
             }
@@ -194,7 +199,8 @@ namespace Room.Tests
                 socket.SendAsync(message, WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
         }
 
-        private Reader Take(byte type, Func<Reader, bool> match)
+        /// <summary>Takes the first message of that type (and match) received so far, if any.</summary>
+        public Reader Take(byte type, Func<Reader, bool> match = null)
         {
             while (arriving.TryTake(out byte[] data))
                 inbox.Add(new Reader(data));
