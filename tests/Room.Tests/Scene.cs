@@ -30,7 +30,8 @@ namespace Room.Tests
         public static readonly string Folder = Directory.CreateTempSubdirectory("room-").FullName;
         public static Client Watcher { get; private set; }
 
-        /// <summary>The mobs that the watcher saw appear as the world started.</summary>
+        /// <summary>The mobs and statue that the watcher saw appear before their RespawnTime (30 s), and as the world started.</summary>
+        public static int EarlySpawns { get; private set; }
         public static List<Reader> StartUp { get; private set; }
         private static readonly object gate = new object();
         private static bool built;
@@ -55,9 +56,12 @@ namespace Room.Tests
                 FrameLoop.Step(Delta);
                 Watcher = Client.Tcp();
                 Watcher.Join("watcher");
-                Run(31f);
+                Run(29.5f - Time.time);
                 Thread.Sleep(200);
-                StartUp = Watcher.All(27);
+                EarlySpawns = Watcher.All(27).Count + Watcher.All(29).Count;
+                Run(1.5f);
+                Thread.Sleep(200);
+                StartUp = Watcher.All(27).Concat(Watcher.All(29)).ToList();
             }
         }
 

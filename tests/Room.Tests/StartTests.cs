@@ -1,3 +1,4 @@
+using System.Linq;
 using Room.World_;
 using Xunit;
 
@@ -36,6 +37,20 @@ namespace Room.Tests
                 r.Skip(4 * r.Int());
             }
             r.End();
+        }
+
+        private static int[] CountsByKind(System.Collections.Generic.IEnumerable<int> kinds) =>
+            kinds.GroupBy(k => k).OrderBy(g => g.Key).Select(g => g.Count()).ToArray();
+
+        [Fact]
+        public void StartBuildsTheWorldAndMobsAndTheStatueComeAfterTheirRespawnTime()
+        {
+            Scene.Ensure();
+            Assert.Equal(new[] { 200, 200, 40, 40, 40, 40, 40 }, CountsByKind(World.Environment.Values.Select(e => e.ResourceID)));
+            Assert.Equal(0, Scene.EarlySpawns);
+            Assert.Equal(new[] { 60, 50, 50, 50, 50, 50, 1 }, CountsByKind(Scene.StartUp.Where(r => r.Type == 27).Select(r => r.IntAt(5))));
+            Assert.Equal(new[] { 3, 4, 5, 6, 7 }, Scene.StartUp.Where(r => r.Type == 27 && r.IntAt(5) > 1).Select(r => r.IntAt(5)).Distinct().Order());
+            Assert.Single(Scene.StartUp, r => r.Type == 29);
         }
 
         [Fact]

@@ -14,13 +14,8 @@ namespace Room.Tests
         private static bool Rpc(Reader r, int mob, int function) => r.IntAt(1) == mob && r.IntAt(5) == function;
 
         [Fact]
-        public void MobsAppearAsWorldInitSpawnsThemAndMove()
+        public void MobsMove()
         {
-            Scene.Ensure();
-            var kinds = Scene.StartUp.GroupBy(r => r.IntAt(5)).ToDictionary(g => g.Key, g => g.Count());
-            Assert.Equal(new[] { 0, 1, 3, 4, 5, 6, 7 }, kinds.Keys.OrderBy(k => k));
-            Assert.Equal(new[] { 60, 50, 50, 50, 50, 50, 1 }, kinds.OrderBy(k => k.Key).Select(k => k.Value));
-
             using Client a = Client.Player();
             Mob mob = World.Mobs.Values.OfType<Mob_Friendly>().Skip(5).First();
             a.MoveTo((Vector2)mob.Transform.position + new Vector2(0, 10));
