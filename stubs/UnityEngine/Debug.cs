@@ -7,16 +7,12 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
-        Warning,
-        Log,
-        Exception
+        Log
     }
 
     public enum LogOption
     {
-        None,
-        NoStacktrace
+        None
     }
 
     public interface ILogHandler

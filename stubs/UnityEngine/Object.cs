@@ -144,8 +144,6 @@ namespace UnityEngine
         internal override bool IsDestroyed => destroyed || gameObject.destroyed;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     }
 
     public class Behaviour : Component
