@@ -90,7 +90,9 @@ namespace Room.Tests
         public void GhostVanishesReappearsBesideAPlayerAndHits()
         {
             using Client a = Client.Player();
-            Mob ghost = World.Mobs.Values.OfType<Boss_Ghost>().First(g => g.Transform.position.x is > 10 and < 200 && g.Transform.position.y is > 10 and < 200);
+            Mob ghost = null;
+            Scene.Until(() => (ghost = World.Mobs.Values.OfType<Boss_Ghost>().FirstOrDefault(
+                g => g.Transform.position.x is > 10 and < 200 && g.Transform.position.y is > 10 and < 200)) != null, "a ghost in sight");
             a.MoveTo((Vector2)ghost.Transform.position + new Vector2(2, 0));
             a.Expect(26, r => Rpc(r, ghost.ID, 1));
             Reader back = a.Expect(26, r => Rpc(r, ghost.ID, 0) && Vector2.Distance(new Vector2(r.FloatAt(13), r.FloatAt(17)), a.Position) < 4f);
