@@ -62,6 +62,8 @@ namespace UnityEngine
 
         private static (Collider2D, Collider2D) Pair(Collider2D a, Collider2D b) => a.id < b.id ? (a, b) : (b, a);
 
+        private static (int, int) LayerPair(int a, int b) => (Math.Min(a, b), Math.Max(a, b));
+
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
         {
             if (ignore)
@@ -73,9 +75,9 @@ namespace UnityEngine
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
         {
             if (ignore)
-                ignoredLayers.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
+                ignoredLayers.Add(LayerPair(layer1, layer2));
             else
-                ignoredLayers.Remove((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
+                ignoredLayers.Remove(LayerPair(layer1, layer2));
         }
 
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask) =>
@@ -104,10 +106,9 @@ namespace UnityEngine
 
         private static bool CanTouch(Collider2D a, Collider2D b)
         {
-            int la = a.gameObject.layer, lb = b.gameObject.layer;
             return a.gameObject != b.gameObject && b.InWorld
                 && (a.GetComponent<Rigidbody2D>() != null || b.GetComponent<Rigidbody2D>() != null)
-                && !ignoredLayers.Contains((Math.Min(la, lb), Math.Max(la, lb))) && !ignoredPairs.Contains(Pair(a, b))
+                && !ignoredLayers.Contains(LayerPair(a.gameObject.layer, b.gameObject.layer)) && !ignoredPairs.Contains(Pair(a, b))
                 && Vector2.Distance(a.transform.position, b.transform.position) < a.WorldRadius + b.WorldRadius;
         }
 
