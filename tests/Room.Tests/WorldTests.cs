@@ -130,14 +130,20 @@ namespace Room.Tests
             a.Send(19, 0, at.x, at.y - 3, 0f, a.ID);
             Assert.Equal(90, a.Expect(14, r => r.IntAt(5) == building).IntAt(9));
 
-            var stone = World.Environment.Values.First(e => e.ResourceID == 1);
+            var stone = World.Environment.Values.First(e => e.ResourceID == 1 && Alone(e.Transform));
             a.Send(19, 0, stone.Transform.position.x, stone.Transform.position.y - 3, 0f, a.ID);
             Assert.Equal(a.ID, a.Expect(5, r => r.IntAt(1) == stone.ID).IntAt(17));
 
-            Mob mob = World.Mobs.Values.OfType<Mob_Friendly>().Last();
+            Mob mob = World.Mobs.Values.OfType<Mob_Friendly>().Last(m => Alone(m.Transform));
             a.Send(19, 0, mob.Transform.position.x, mob.Transform.position.y - 2, 0f, a.ID);
             Assert.Equal(a.ID, a.Expect(11, r => r.IntAt(1) == mob.ID).IntAt(21));
         }
+
+        /// <summary>Nothing else stands within 5 units, so a bullet fired from 3 units away hits this first.</summary>
+        private static bool Alone(Transform target) => World.Environment.Values.Select(e => e.Transform)
+            .Concat(World.Mobs.Values.Select(m => m.Transform))
+            .Concat(Server.Players.Values.SelectMany(p => p.Buildings.Values.Select(b => b.Transform).Append(p.Character.Transform)))
+            .All(t => t == target || Vector2.Distance(t.position, target.position) >= 5);
 
         [Fact]
         public void StatueFollowsTheClosestPlayerAndIsReplaced()
