@@ -52,6 +52,11 @@ namespace Room.Tests
             move.Skip(8);
             Assert.Equal(0, move.Int());
             move.End();
+
+            b.Send(1, a.ID, 0f, 0f, 0f, 0f, 0f);
+            b.Send(20);
+            b.Expect(23);
+            Assert.Equal(near, (Vector2)a.Position);
         }
 
         [Fact]
@@ -208,6 +213,13 @@ namespace Room.Tests
             other.Expect(18, r => r.IntAt(1) == joiner.ID);
             Assert.Null(Server.Players[joiner.ID].Clan);
             Assert.DoesNotContain(Server.Players[joiner.ID], Server.Clans[clan].Members);
+
+            joiner.Send(14, joiner.ID, clan);
+            joiner.Send(16, clan);
+            joiner.Send(20);
+            joiner.Expect(23);
+            Assert.Null(Server.Players[joiner.ID].Clan);
+            Assert.True(Server.Clans.ContainsKey(clan), "only the owner accepts and destroys");
 
             owner.Send(16, clan);
             joiner.Expect(19, r => r.IntAt(1) == clan);

@@ -184,7 +184,7 @@ namespace Room
                     damage = -(itemScript.MaxHealth - itemScript.Health);
                 itemScript.Health = itemScript.Health - damage;
                 Server.CopyBuffer(BitConverter.GetBytes(itemScript.Health), Server.sendBuffer, 5);
-                Player player = playerId < 0 ? null : Players[playerId];
+                Players.TryGetValue(playerId, out Player player);
                 IHealth ihep = player?.Character;
 
                 if (itemScript.Health <= 0)
@@ -553,7 +553,7 @@ namespace Room
                     case ReceiveMessageType.MovePlayer:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player player))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
                         {
                             player.Character.Transform.position = new Vector2(BitConverter.ToSingle(Server.buffer, 5),
                                 BitConverter.ToSingle(Server.buffer, 9));
@@ -563,7 +563,7 @@ namespace Room
                             player.HasConnection = true;
                             player.MovesCount++;
                             player.AllPing +=
-                                (DateTime.Now - Server.Players[id].lastMoveTime).Milliseconds;
+                                (int)(DateTime.Now - Server.Players[id].lastMoveTime).TotalMilliseconds;
                             player.lastMoveTime = DateTime.Now;
                             float pos_x = player.Character.Transform.position.x;
                             float pos_y = player.Character.Transform.position.y;
@@ -627,7 +627,7 @@ namespace Room
                     case ReceiveMessageType.NoMovePlayer:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player player))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
                         {
                             float pos_x = player.Character.Transform.position.x;
                             float pos_y = player.Character.Transform.position.y;
@@ -707,7 +707,7 @@ namespace Room
                     {
                         Server.buffer[0] = 6;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player player))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
                         {
                             int tool = BitConverter.ToInt32(Server.buffer, 5);
                             player.Character.ToolID = tool;
@@ -732,7 +732,8 @@ namespace Room
                         index2 += 4;
                         int ownerID = BitConverter.ToInt32(Server.buffer, index2);
                         index2 += 4;
-                        World.GenerateBullet(resourceID, pos_x, pos_y, rotation, ownerID, ObjectType.Player);
+                        if (ownerID == pll.ID)
+                            World.GenerateBullet(resourceID, pos_x, pos_y, rotation, ownerID, ObjectType.Player);
                         break;
                     }
                     case ReceiveMessageType.EnvironmentDamage:
@@ -784,7 +785,7 @@ namespace Room
                             mobScript.Health = mobScript.Health - damage;
                             Server.CopyBuffer(BitConverter.GetBytes(mobScript.Health), Server.buffer, 5);
                             int playerID = BitConverter.ToInt32(Server.buffer, 21);
-                            Player player = playerID < 0 ? null : Players[playerID];
+                            Player player = playerID == pll.ID ? pll : null;
                             IHealth playerHealth = player?.Character;
                             int len = 25;
                             int index;
@@ -842,7 +843,7 @@ namespace Room
                                 itemScript.Character.gameObject.SetActive(false);
                                 itemScript.Rating = 0;
                                 int killerID = BitConverter.ToInt32(Server.buffer, 21);
-                                if (killerID >= 0 && Players.TryGetValue(killerID, out Player killer))
+                                if (killerID == pll.ID && Players.TryGetValue(killerID, out Player killer))
                                 {
                                     killer.Rating++;
                                 }
@@ -914,7 +915,7 @@ namespace Room
                         Server.buffer[0] = 9;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
 
-                        if (Players.TryGetValue(id, out Player itemScript))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player itemScript))
                         {
                             int health = BitConverter.ToInt32(Server.buffer, 5);
                             itemScript.Character.Health += health;
@@ -932,7 +933,7 @@ namespace Room
                     {
                         Server.buffer[0] = 13;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player player))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
                         {
                             int resID = BitConverter.ToInt32(Server.buffer, 5);
                             if (resID < NetworkResources.Buildings.Length)
@@ -966,7 +967,7 @@ namespace Room
                     case ReceiveMessageType.PlayerRespawn:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player itemScript))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player itemScript))
                         {
                             itemScript.Character.gameObject.SetActive(true);
                             itemScript.Character.Init(id, NetworkResources.SkinHealths[itemScript.SkinID]);
@@ -990,7 +991,7 @@ namespace Room
                         if (Players.TryGetValue(id, out Player player))
                         {
                             int clanID = BitConverter.ToInt32(Server.buffer, 5);
-                            if (Clans.TryGetValue(clanID, out var script))
+                            if (Clans.TryGetValue(clanID, out var script) && script.Owner == pll)
                             {
                                 if (!script.Members.Contains(player))
                                 {
@@ -1011,7 +1012,7 @@ namespace Room
                     case ReceiveMessageType.JoinClan:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player player))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
                         {
                             int clanID = BitConverter.ToInt32(Server.buffer, 5);
                             if (Clans.TryGetValue(clanID, out var script))
@@ -1026,7 +1027,7 @@ namespace Room
                     case ReceiveMessageType.LeaveClan:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player player))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player player) && player.Clan != null)
                         {
                             player.Clan.Members.Remove(player);
                             player.Clan = null;
@@ -1043,7 +1044,7 @@ namespace Room
                         int id = BitConverter.ToInt32(Server.buffer, 1);
                         int nameLen = BitConverter.ToInt32(Server.buffer, 5);
                         string name = Encoding.UTF8.GetString(Server.buffer, 9, nameLen);
-                        if (Players.TryGetValue(id, out Player player))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
                         {
                             Clan script = new Clan(name, player);
                             Clans.Add(script.ID, script);
@@ -1060,7 +1061,7 @@ namespace Room
                     case ReceiveMessageType.DestroyClan:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Clans.TryGetValue(id, out Clan clan))
+                        if (Clans.TryGetValue(id, out Clan clan) && clan.Owner == pll)
                         {
                             Debug.Log($"Destroy Clan: {clan.Name}");
                             Server.buffer[0] = 19;
@@ -1084,7 +1085,7 @@ namespace Room
                     {
                         Server.buffer[0] = 25;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player player))
+                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
                         {
                             player.Character.Abilities = CharacterAbilities.Deserialize(Server.buffer, 5);
 
