@@ -19,7 +19,7 @@ public class Loot
     {
         get
         {
-            return Random.Range(_minMaxCount.x, _minMaxCount.y);
+            return Random.Range(_minMaxCount.x, _minMaxCount.y + 1);
         }
     }
 }

@@ -98,6 +98,7 @@ namespace Room.Tests
             Reader back = a.Expect(26, r => Rpc(r, ghost.ID, 0) && Vector2.Distance(new Vector2(r.FloatAt(13), r.FloatAt(17)), a.Position) < 4f);
             Assert.Equal(20, back.IntAt(9));
             a.Expect(8, r => r.IntAt(1) == a.ID);
+            a.Expect(26, r => r.IntAt(5) == 0 && r.FloatAt(25) == 500f && r.FloatAt(29) == 500f);
         }
 
         [Fact]

@@ -115,8 +115,8 @@ public class Boss_Ghost : Room.World_.Mobs_.Mob
             if (enemy == null)
             {
                 TargetPostion = Transform.position;
-                Server.CopyBuffer(System.BitConverter.GetBytes(500), buf, 12);
-                Server.CopyBuffer(System.BitConverter.GetBytes(500), buf, 16);
+                Server.CopyBuffer(System.BitConverter.GetBytes(500f), buf, 12);
+                Server.CopyBuffer(System.BitConverter.GetBytes(500f), buf, 16);
                 Server.SendMobRPC(ID, 0, buf, 20);
             }
             else
