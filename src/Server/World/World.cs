@@ -14,7 +14,7 @@ namespace Room.World_
 
         public static void Init()
         {
-            // Spawning envirnoments
+            // Spawning environments
             Environment_.Environment tree = NetworkResources.Environment[3];
             for (int i = 0; i < 40; i++)
                 Server.SpawnEnvironment(tree);

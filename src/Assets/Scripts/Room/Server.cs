@@ -32,7 +32,7 @@ namespace Room
         public static Server Instance { get; private set; }
         public static DateTime StartTime;
 
-        public static bool IsInitilized { get; private set; } = false;
+        public static bool IsInitialized { get; private set; } = false;
 
         public static int Host { get; private set; }
         public static int WebHost { get; private set; }
@@ -64,12 +64,12 @@ namespace Room
             StartTime = DateTime.Now;
 
             World.Init();
-            IsInitilized = true;
+            IsInitialized = true;
         }
 
         void Update()
         {
-            if (!Server.IsInitilized)
+            if (!Server.IsInitialized)
             {
                 return;
             }
@@ -121,7 +121,7 @@ namespace Room
                                 Debug.Log("Player Disconnected");
                                 player.disconnected = true;
                                 Server.PlayerConnections.Remove(IntIntToLong(player.Host, player.Connection));
-                                Server.DisconnectCoroutines[player.ID] = this.StartCoroutine(DissconnectCoroutine(player));
+                                Server.DisconnectCoroutines[player.ID] = this.StartCoroutine(DisconnectCoroutine(player));
                                 break;
                             }
                         }
@@ -130,7 +130,7 @@ namespace Room
             } while (type != NetworkEventType.Nothing);
         }
 
-        private IEnumerator DissconnectCoroutine(Player player)
+        private IEnumerator DisconnectCoroutine(Player player)
         {
             yield return new WaitForSeconds(60);
             Server.DisconnectCoroutines.Remove(player.ID);
@@ -317,12 +317,12 @@ namespace Room
                     }
                 }
                 long accountID = BitConverter.ToInt64(Server.buffer, 1);
-                Action onDisconnnect = null;
+                Action onDisconnect = null;
                 foreach (Player player in Server.Players.Values)
                 {
                     if (player.AccountID == accountID || (player.Host == host && player.Connection == connection))
                     {
-                        onDisconnnect = () =>
+                        onDisconnect = () =>
                         {
                             if (Server.DisconnectCoroutines.TryGetValue(player.ID, out var coroutine))
                             {
@@ -372,9 +372,9 @@ namespace Room
                     }
                 }
 
-                if (onDisconnnect != null)
+                if (onDisconnect != null)
                 {
-                    onDisconnnect();
+                    onDisconnect();
                 }
 
                 if (Server.Players.Count < MaxPlayerCount)

@@ -20,7 +20,7 @@ namespace Room.World_.Mobs_
         [SerializeField] private Loot[] _loot;
 
 
-        // Synce
+        // Sync
         [SerializeField] private int _maxHealth = 100;
         [SerializeField] private Vector2 _minMaxScale = new Vector2(0.9f, 1.1f);
         protected float _speed = 2f;
@@ -41,7 +41,7 @@ namespace Room.World_.Mobs_
         public int MaxHealth => _maxHealth;
         public int Health { get; set; }
 
-        public Vector3 TargetPostion { get; protected set; }
+        public Vector3 TargetPosition { get; protected set; }
         public IHealth TargetEnemy { get; protected set; }
 
 
@@ -78,7 +78,7 @@ namespace Room.World_.Mobs_
         public Vector3 Velocity { get; private set; }
         public Vector3 Knockback { get; private set; }
 
-        public Coroutine CurrentStarte;
+        public Coroutine CurrentState;
 
         public void AddKnockback(Vector2 pos, float force)
         {
@@ -126,13 +126,13 @@ namespace Room.World_.Mobs_
 
         protected virtual IEnumerator MoveCoroutine()
         {
-            TargetPostion = Transform.position;
+            TargetPosition = Transform.position;
 
             while (true)
             {
-                if (Vector2.Distance(Transform.position, TargetPostion) > 0.1f)
+                if (Vector2.Distance(Transform.position, TargetPosition) > 0.1f)
                 {
-                    Vector2 vec = (Vector2)(TargetPostion - Transform.position);
+                    Vector2 vec = (Vector2)(TargetPosition - Transform.position);
                     Transform.localRotation = Quaternion.RotateTowards(Transform.localRotation, Quaternion.Euler(0, 0, Mathf.Atan2(vec.y, vec.x) * Mathf.Rad2Deg - 90), RotSpeed * Time.deltaTime);
                     Velocity = Transform.up * _speed;
                     if (this.Knockback == Vector3.zero)

@@ -38,7 +38,7 @@ public class Boss_Ghost : Room.World_.Mobs_.Mob
 
     protected override void OnInitialized()
     {
-        CurrentStarte = StartCoroutine(RestState());
+        CurrentState = StartCoroutine(RestState());
     }
 
 
@@ -68,17 +68,17 @@ public class Boss_Ghost : Room.World_.Mobs_.Mob
                 else
                     enemyDirection = Transform.position + enemyDirection.normalized * 3f;
 
-                TargetPostion = enemyDirection;
+                TargetPosition = enemyDirection;
                 yield return new WaitForSeconds(1);
             }
 
             Collider2D[] allColliders = Physics2D.OverlapBoxAll(Transform.position, _viewRectSize, 0f, _colliderMask);
 
-            Vector3 postion = Transform.position;
+            Vector3 position = Transform.position;
             Transform.position = new Vector3(500, 500);
-            TargetPostion = new Vector3(500, 500);
-            Server.CopyBuffer(System.BitConverter.GetBytes(postion.x), buf, 0);
-            Server.CopyBuffer(System.BitConverter.GetBytes(postion.y), buf, 4);
+            TargetPosition = new Vector3(500, 500);
+            Server.CopyBuffer(System.BitConverter.GetBytes(position.x), buf, 0);
+            Server.CopyBuffer(System.BitConverter.GetBytes(position.y), buf, 4);
             Server.SendMobRPC(ID, 1, buf, 8);
 
             yield return new WaitForSeconds(1);
@@ -100,7 +100,7 @@ public class Boss_Ghost : Room.World_.Mobs_.Mob
             else
             {
                 enemy = null;
-                enemyDirection = postion + enemyDirection.normalized * 3f;
+                enemyDirection = position + enemyDirection.normalized * 3f;
                 Transform.eulerAngles = new Vector3(0, 0, Random.Range(0, 360f));
             }
 
@@ -114,26 +114,26 @@ public class Boss_Ghost : Room.World_.Mobs_.Mob
 
             if (enemy == null)
             {
-                TargetPostion = Transform.position;
+                TargetPosition = Transform.position;
                 Server.CopyBuffer(System.BitConverter.GetBytes(500f), buf, 12);
                 Server.CopyBuffer(System.BitConverter.GetBytes(500f), buf, 16);
                 Server.SendMobRPC(ID, 0, buf, 20);
             }
             else
             {
-                TargetPostion = enemyDirection + Transform.up * 10;
-                postion = Transform.position - Transform.up;
-                AddKnockback(postion, 20f);
-                Server.CopyBuffer(System.BitConverter.GetBytes(postion.x), buf, 12);
-                Server.CopyBuffer(System.BitConverter.GetBytes(postion.y), buf, 16);
+                TargetPosition = enemyDirection + Transform.up * 10;
+                position = Transform.position - Transform.up;
+                AddKnockback(position, 20f);
+                Server.CopyBuffer(System.BitConverter.GetBytes(position.x), buf, 12);
+                Server.CopyBuffer(System.BitConverter.GetBytes(position.y), buf, 16);
                 Server.SendMobRPC(ID, 0, buf, 20);
 
-                float fllightTime = Vector2.Distance(Transform.position, enemy.Transform.position) / 40f;
-                yield return new WaitForSeconds(fllightTime);
+                float flightTime = Vector2.Distance(Transform.position, enemy.Transform.position) / 40f;
+                yield return new WaitForSeconds(flightTime);
                 enemy?.TakeDamage(Strength, Transform.position, -1);
 
 
-                yield return new WaitForSeconds(0.5f - fllightTime);
+                yield return new WaitForSeconds(0.5f - flightTime);
             }
         }
     }

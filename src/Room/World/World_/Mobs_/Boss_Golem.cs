@@ -41,7 +41,7 @@ public class Boss_Golem : Room.World_.Mobs_.Mob
 
     protected override void OnInitialized()
     {
-        CurrentStarte = StartCoroutine(RestState());
+        CurrentState = StartCoroutine(RestState());
     }
 
     protected IEnumerator RestState()
@@ -51,7 +51,7 @@ public class Boss_Golem : Room.World_.Mobs_.Mob
         yield return new WaitForSeconds(Random.Range(0.1f, 0.2f));
         while (true)
         {
-            TargetPostion = Transform.position + new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f)) * 6;
+            TargetPosition = Transform.position + new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f)) * 6;
 
 
             int count = Random.Range(5, 8);
@@ -69,7 +69,7 @@ public class Boss_Golem : Room.World_.Mobs_.Mob
                 yield return new WaitForSeconds(0.2f);
             }
 
-            TargetPostion = Transform.position;
+            TargetPosition = Transform.position;
 
             yield return new WaitForSeconds(2f);
             if (Health < MaxHealth)
@@ -81,10 +81,10 @@ public class Boss_Golem : Room.World_.Mobs_.Mob
 
     protected IEnumerator AttackState()
     {
-        float lastAtackTime = 0;
+        float lastAttackTime = 0;
         float waitForAttackTime = 0;
 
-        Vector3 lastPostion = Vector3.zero;
+        Vector3 lastPosition = Vector3.zero;
 
         _speed = RunSpeed;
 
@@ -103,7 +103,7 @@ public class Boss_Golem : Room.World_.Mobs_.Mob
                 break;
             }
 
-            if (lastAtackTime + waitForAttackTime <= Time.time && ((distance < 5 || (lastPostion - Transform.position).magnitude < RunSpeed * 0.05f)))
+            if (lastAttackTime + waitForAttackTime <= Time.time && ((distance < 5 || (lastPosition - Transform.position).magnitude < RunSpeed * 0.05f)))
             {
                 _speed = 0f;
                 float normalRotSpeed = _rotSpeed;
@@ -119,11 +119,11 @@ public class Boss_Golem : Room.World_.Mobs_.Mob
                 _rotSpeed = normalRotSpeed;
                 _speed = RunSpeed;
 
-                lastAtackTime = Time.time;
+                lastAttackTime = Time.time;
                 waitForAttackTime = Random.Range(2f, 5f);
             }
 
-            else if (lastAtackTime + waitForAttackTime <= Time.time && (distance > 10 && distance < 20))
+            else if (lastAttackTime + waitForAttackTime <= Time.time && (distance > 10 && distance < 20))
             {
                 Quaternion normalQuaternion = Quaternion.LookRotation(Vector3.forward, enemyPosition - Transform.position);
                 Quaternion clampedQuaternion = Quaternion.RotateTowards(Transform.rotation, normalQuaternion, 10f);
@@ -159,21 +159,21 @@ public class Boss_Golem : Room.World_.Mobs_.Mob
                     _rotSpeed = normalRotSpeed;
                     _speed = RunSpeed;
 
-                    lastAtackTime = Time.time;
+                    lastAttackTime = Time.time;
                     waitForAttackTime = Random.Range(2f, 5f);
                 }
             }
 
 
-            lastPostion = Transform.position;
+            lastPosition = Transform.position;
 
-            TargetPostion = enemyPosition;
+            TargetPosition = enemyPosition;
 
             yield return new WaitForSeconds(.1f);
         }
 
         IsAttack = false;
-        TargetPostion = Transform.position;
+        TargetPosition = Transform.position;
         yield return new WaitForSeconds(2);
         StartCoroutine(RestState());
     }

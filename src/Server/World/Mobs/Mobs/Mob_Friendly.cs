@@ -10,7 +10,7 @@ namespace Room.World_.Mobs_
 
         protected override void OnInitialized()
         {
-            CurrentStarte = StartCoroutine(RestState());
+            CurrentState = StartCoroutine(RestState());
         }
 
         protected IEnumerator RestState()
@@ -22,10 +22,10 @@ namespace Room.World_.Mobs_
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    TargetPostion = Transform.position + new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f), 0) * 6;
+                    TargetPosition = Transform.position + new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f), 0) * 6;
                     yield return new WaitForSeconds(Random.Range(5f, 10f));
                 }
-                TargetPostion = Transform.position;
+                TargetPosition = Transform.position;
                 SetEatAnimation();
                 yield return new WaitForSeconds(EatTime);
             }
@@ -38,20 +38,20 @@ namespace Room.World_.Mobs_
             {
                 if (Vector2.Distance(TargetEnemy.Transform.position, Transform.position) > 30)
                     break;
-                TargetPostion = Transform.position + (Transform.position - TargetEnemy.Transform.position).normalized * 5;
+                TargetPosition = Transform.position + (Transform.position - TargetEnemy.Transform.position).normalized * 5;
                 yield return new WaitForSeconds(0.1f);
             }
-            TargetPostion = Transform.position;
+            TargetPosition = Transform.position;
 
             yield return new WaitForSeconds(2);
-            CurrentStarte = StartCoroutine(RestState());
+            CurrentState = StartCoroutine(RestState());
         }
 
         public override void OnHit(IHealth Damager)
         {
             base.OnHit(Damager);
-            StopCoroutine(CurrentStarte);
-            CurrentStarte = StartCoroutine(GetawayState());
+            StopCoroutine(CurrentState);
+            CurrentState = StartCoroutine(GetawayState());
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Room.World_.Mobs_
 
         protected override void OnInitialized()
         {
-            CurrentStarte = StartCoroutine(RestState());
+            CurrentState = StartCoroutine(RestState());
         }
 
         protected IEnumerator RestState()
@@ -23,19 +23,19 @@ namespace Room.World_.Mobs_
 
             while (true)
             {
-                TargetPostion = Transform.position + new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f), 0) * 6;
+                TargetPosition = Transform.position + new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f), 0) * 6;
                 for (int i = Random.Range(5, 8), j = 0; j < i; j++)
                 {
                     Collider2D[] results = Physics2D.OverlapBoxAll(Transform.position, _viewRectSize, 0, _colliderMask);
                     if (results.Length > 0)
                     {
                         TargetEnemy = results[Random.Range(0, results.Length)].GetComponent<IHealth>();
-                        CurrentStarte = StartCoroutine(AttackState());
+                        CurrentState = StartCoroutine(AttackState());
                         yield break;
                     }
                     yield return new WaitForSeconds(0.2f);
                 }
-                TargetPostion = Transform.position;
+                TargetPosition = Transform.position;
                 yield return new WaitForSeconds(2);
             }
         }
@@ -50,22 +50,22 @@ namespace Room.World_.Mobs_
 
                 IsAttack = distance < 2;
                 // Move to target
-                TargetPostion = TargetEnemy.Transform.position;
+                TargetPosition = TargetEnemy.Transform.position;
                 yield return new WaitForSeconds(0.1f);
 
             }
             IsAttack = false;
 
-            TargetPostion = Transform.position;
+            TargetPosition = Transform.position;
             yield return new WaitForSeconds(2);
-            CurrentStarte = StartCoroutine(RestState());
+            CurrentState = StartCoroutine(RestState());
         }
 
         public override void OnHit(IHealth Damager)
         {
             base.OnHit(Damager);
-            StopCoroutine(CurrentStarte);
-            CurrentStarte = StartCoroutine(AttackState());
+            StopCoroutine(CurrentState);
+            CurrentState = StartCoroutine(AttackState());
         }
     }
 }
