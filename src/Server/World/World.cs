@@ -65,13 +65,13 @@ namespace Room.World_
             for (int i = 0; i < 50; i++)
                 Server.SpawnMob(Bear);
 
-            Mobs_.Mob ElfA = NetworkResources.Mobs[6];
+            Mobs_.Mob ghost = NetworkResources.Mobs[6];
             for (int i = 0; i < 50; i++)
-                Server.SpawnMob(ElfA);
+                Server.SpawnMob(ghost);
 
-            Mobs_.Mob ElfB = NetworkResources.Mobs[7];
+            Mobs_.Mob golem = NetworkResources.Mobs[7];
             for (int i = 0; i < 1; i++)
-                Server.SpawnMob(ElfB);
+                Server.SpawnMob(golem);
 
             Server.SpawnStatue(NetworkResources.Statues[0]);
         }

@@ -170,7 +170,7 @@ namespace Room
             int index = 0;
 
             int itemID = id;
-            if (World.Mobs.TryGetValue(itemID, out var itemScript))
+            if (World.Mobs.TryGetValue(itemID, out var mobScript))
             {
                 Server.sendBuffer[index++] = 11;
                 index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
@@ -179,33 +179,33 @@ namespace Room
                 index = Server.CopyBuffer(BitConverter.GetBytes(pos.y), Server.sendBuffer, index);
                 index = Server.CopyBuffer(BitConverter.GetBytes(knockBackForce), Server.sendBuffer, index);
                 index = Server.CopyBuffer(BitConverter.GetBytes(playerId), Server.sendBuffer, index);
-                if (itemScript.Health - damage < 0) damage = itemScript.Health;
-                if (itemScript.Health - damage > itemScript.MaxHealth)
-                    damage = -(itemScript.MaxHealth - itemScript.Health);
-                itemScript.Health = itemScript.Health - damage;
-                Server.CopyBuffer(BitConverter.GetBytes(itemScript.Health), Server.sendBuffer, 5);
+                if (mobScript.Health - damage < 0) damage = mobScript.Health;
+                if (mobScript.Health - damage > mobScript.MaxHealth)
+                    damage = -(mobScript.MaxHealth - mobScript.Health);
+                mobScript.Health = mobScript.Health - damage;
+                Server.CopyBuffer(BitConverter.GetBytes(mobScript.Health), Server.sendBuffer, 5);
                 Players.TryGetValue(playerId, out Player player);
-                IHealth ihep = player?.Character;
+                IHealth playerHealth = player?.Character;
 
-                if (itemScript.Health <= 0)
+                if (mobScript.Health <= 0)
                 {
                     Debug.Log($"Mob Destroy {{ID:{itemID}}}");
-                    index = Server.CopyBuffer(BitConverter.GetBytes(itemScript.Loot.Length), Server.sendBuffer, index);
-                    for (int i = 0; i < itemScript.Loot.Length; i++)
+                    index = Server.CopyBuffer(BitConverter.GetBytes(mobScript.Loot.Length), Server.sendBuffer, index);
+                    for (int i = 0; i < mobScript.Loot.Length; i++)
                     {
-                        Server.sendBuffer[index++] = (byte)itemScript.Loot[i].Type;
-                        index = Server.CopyBuffer(BitConverter.GetBytes(itemScript.Loot[i].Count), Server.sendBuffer, index);
+                        Server.sendBuffer[index++] = (byte)mobScript.Loot[i].Type;
+                        index = Server.CopyBuffer(BitConverter.GetBytes(mobScript.Loot[i].Count), Server.sendBuffer, index);
                     }
 
                     World.Mobs.Remove(itemID);
-                    UnityEngine.Object.Destroy(itemScript.gameObject);
+                    UnityEngine.Object.Destroy(mobScript.gameObject);
 
-                    itemScript.OnDead(ihep);
+                    mobScript.OnDead(playerHealth);
                 }
                 else
                 {
-                    itemScript.AddKnockback(pos, knockBackForce);
-                    itemScript.OnHit(ihep);
+                    mobScript.AddKnockback(pos, knockBackForce);
+                    mobScript.OnHit(playerHealth);
                 }
 
                 foreach (Player pl in Server.Players.Values)
@@ -220,7 +220,7 @@ namespace Room
             int index = 0;
 
             int itemID = id;
-            if (World.Environment.TryGetValue(itemID, out var itemScript))
+            if (World.Environment.TryGetValue(itemID, out var environmentScript))
             {
                 Server.sendBuffer[index++] = 5;
                 index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
@@ -229,21 +229,21 @@ namespace Room
                 index = Server.CopyBuffer(BitConverter.GetBytes(pos.y), Server.sendBuffer, index);
                 index = Server.CopyBuffer(BitConverter.GetBytes(playerId), Server.sendBuffer, index);
 
-                itemScript.Health = itemScript.Health - damage;
-                Server.CopyBuffer(BitConverter.GetBytes(itemScript.Health), Server.sendBuffer, 5);
-                if (itemScript.Health <= 0)
+                environmentScript.Health = environmentScript.Health - damage;
+                Server.CopyBuffer(BitConverter.GetBytes(environmentScript.Health), Server.sendBuffer, 5);
+                if (environmentScript.Health <= 0)
                 {
                     Debug.Log($"Environment Destroy {{ID:{itemID}}}");
-                    index = Server.CopyBuffer(BitConverter.GetBytes(itemScript.Loot.Length), Server.sendBuffer, index);
-                    for (int i = 0; i < itemScript.Loot.Length; i++)
+                    index = Server.CopyBuffer(BitConverter.GetBytes(environmentScript.Loot.Length), Server.sendBuffer, index);
+                    for (int i = 0; i < environmentScript.Loot.Length; i++)
                     {
-                        Server.sendBuffer[index++] = (byte)itemScript.Loot[i].Type;
-                        index = Server.CopyBuffer(BitConverter.GetBytes(itemScript.Loot[i].Count), Server.sendBuffer, index);
+                        Server.sendBuffer[index++] = (byte)environmentScript.Loot[i].Type;
+                        index = Server.CopyBuffer(BitConverter.GetBytes(environmentScript.Loot[i].Count), Server.sendBuffer, index);
                     }
 
                     World.Environment.Remove(itemID);
-                    Server.SpawnEnvironment(NetworkResources.Environment[itemScript.ResourceID]);
-                    UnityEngine.Object.Destroy(itemScript.gameObject);
+                    Server.SpawnEnvironment(NetworkResources.Environment[environmentScript.ResourceID]);
+                    UnityEngine.Object.Destroy(environmentScript.gameObject);
                 }
 
                 foreach (Player pl in Server.Players.Values)
@@ -544,7 +544,7 @@ namespace Room
                 Server.Send(Server.sendBuffer, 1, host, connection, Server.ReliableChannel);
             }
 
-            if (Server.PlayerConnections.TryGetValue(longConnection, out Player pll))
+            if (Server.PlayerConnections.TryGetValue(longConnection, out Player sender))
             {
                 switch (msgType)
                 {
@@ -553,7 +553,7 @@ namespace Room
                     case ReceiveMessageType.MovePlayer:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
                             player.Character.Transform.position = new Vector2(BitConverter.ToSingle(Server.buffer, 5),
                                 BitConverter.ToSingle(Server.buffer, 9));
@@ -627,7 +627,7 @@ namespace Room
                     case ReceiveMessageType.NoMovePlayer:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
                             float pos_x = player.Character.Transform.position.x;
                             float pos_y = player.Character.Transform.position.y;
@@ -707,7 +707,7 @@ namespace Room
                     {
                         Server.buffer[0] = 6;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
                             int tool = BitConverter.ToInt32(Server.buffer, 5);
                             player.Character.ToolID = tool;
@@ -732,7 +732,7 @@ namespace Room
                         index2 += 4;
                         int ownerID = BitConverter.ToInt32(Server.buffer, index2);
                         index2 += 4;
-                        if (ownerID == pll.ID)
+                        if (ownerID == sender.ID)
                             World.GenerateBullet(resourceID, pos_x, pos_y, rotation, ownerID, ObjectType.Player);
                         break;
                     }
@@ -785,7 +785,7 @@ namespace Room
                             mobScript.Health = mobScript.Health - damage;
                             Server.CopyBuffer(BitConverter.GetBytes(mobScript.Health), Server.buffer, 5);
                             int playerID = BitConverter.ToInt32(Server.buffer, 21);
-                            Player player = playerID == pll.ID ? pll : null;
+                            Player player = playerID == sender.ID ? sender : null;
                             IHealth playerHealth = player?.Character;
                             int len = 25;
                             int index;
@@ -834,22 +834,22 @@ namespace Room
                     {
                         Server.buffer[0] = 8;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Players.TryGetValue(id, out Player itemScript) && itemScript.Character.Health > 0)
+                        if (Players.TryGetValue(id, out Player player) && player.Character.Health > 0)
                         {
                             int damage = BitConverter.ToInt32(Server.buffer, 5);
-                            itemScript.Character.Health -= damage;
-                            if (itemScript.Character.Health <= 0)
+                            player.Character.Health -= damage;
+                            if (player.Character.Health <= 0)
                             {
-                                itemScript.Character.gameObject.SetActive(false);
-                                itemScript.Rating = 0;
+                                player.Character.gameObject.SetActive(false);
+                                player.Rating = 0;
                                 int killerID = BitConverter.ToInt32(Server.buffer, 21);
-                                if (killerID == pll.ID && Players.TryGetValue(killerID, out Player killer))
+                                if (killerID == sender.ID && Players.TryGetValue(killerID, out Player killer))
                                 {
                                     killer.Rating++;
                                 }
                             }
                             
-                            Server.CopyBuffer(BitConverter.GetBytes(itemScript.Character.Health), Server.buffer, 5);
+                            Server.CopyBuffer(BitConverter.GetBytes(player.Character.Health), Server.buffer, 5);
                             foreach (Player target in Server.Players.Values)
                             {
                                 target.Send(Server.ReliableChannel, Server.buffer, 25);
@@ -915,10 +915,10 @@ namespace Room
                         Server.buffer[0] = 9;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
 
-                        if (id == pll.ID && Players.TryGetValue(id, out Player itemScript))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
                             int health = BitConverter.ToInt32(Server.buffer, 5);
-                            itemScript.Character.Health += health;
+                            player.Character.Health += health;
 
                             Server.CopyBuffer(BitConverter.GetBytes(Players[id].Character.Health), Server.buffer, 5);
                             foreach (Player target in Server.Players.Values)
@@ -933,7 +933,7 @@ namespace Room
                     {
                         Server.buffer[0] = 13;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
                             int resID = BitConverter.ToInt32(Server.buffer, 5);
                             if (resID < NetworkResources.Buildings.Length)
@@ -967,10 +967,10 @@ namespace Room
                     case ReceiveMessageType.PlayerRespawn:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player itemScript))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
-                            itemScript.Character.gameObject.SetActive(true);
-                            itemScript.Character.Init(id, NetworkResources.SkinHealths[itemScript.SkinID]);
+                            player.Character.gameObject.SetActive(true);
+                            player.Character.Init(id, NetworkResources.SkinHealths[player.SkinID]);
                             Server.buffer[0] = 10;
                             Server.CopyBuffer(BitConverter.GetBytes(Players[id].Character.Transform.position.x),
                                 Server.buffer, 5);
@@ -991,13 +991,13 @@ namespace Room
                         if (Players.TryGetValue(id, out Player player))
                         {
                             int clanID = BitConverter.ToInt32(Server.buffer, 5);
-                            if (Clans.TryGetValue(clanID, out var script) && script.Owner == pll)
+                            if (Clans.TryGetValue(clanID, out var clan) && clan.Owner == sender)
                             {
-                                if (!script.Members.Contains(player))
+                                if (!clan.Members.Contains(player))
                                 {
-                                    script.Members.Add(player);
-                                    player.Clan = script;
-                                    Debug.Log($"Accept Clan {{Player:{player.Nickname}}} {{Clan {script.Name}}}");
+                                    clan.Members.Add(player);
+                                    player.Clan = clan;
+                                    Debug.Log($"Accept Clan {{Player:{player.Nickname}}} {{Clan {clan.Name}}}");
                                     Server.buffer[0] = 17;
                                     foreach (Player target in Server.Players.Values)
                                     {
@@ -1012,14 +1012,14 @@ namespace Room
                     case ReceiveMessageType.JoinClan:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
                             int clanID = BitConverter.ToInt32(Server.buffer, 5);
-                            if (Clans.TryGetValue(clanID, out var script))
+                            if (Clans.TryGetValue(clanID, out var clan))
                             {
                                 Debug.Log($"Join Clan {{Player:{player.Nickname}}} {{Clan {Clans[clanID].Name}}}");
                                 Server.buffer[0] = 16;
-                                script.Owner.Send(Server.ReliableChannel, Server.buffer, 5);
+                                clan.Owner.Send(Server.ReliableChannel, Server.buffer, 5);
                             }
                         }
                         break;
@@ -1027,7 +1027,7 @@ namespace Room
                     case ReceiveMessageType.LeaveClan:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player player) && player.Clan != null)
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player) && player.Clan != null)
                         {
                             player.Clan.Members.Remove(player);
                             player.Clan = null;
@@ -1044,13 +1044,13 @@ namespace Room
                         int id = BitConverter.ToInt32(Server.buffer, 1);
                         int nameLen = BitConverter.ToInt32(Server.buffer, 5);
                         string name = Encoding.UTF8.GetString(Server.buffer, 9, nameLen);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
-                            Clan script = new Clan(name, player);
-                            Clans.Add(script.ID, script);
+                            Clan clan = new Clan(name, player);
+                            Clans.Add(clan.ID, clan);
                             Debug.Log($"Creating Clan {{Name:{name}}} {{Owner {Players[id].Nickname}}}");
                             Server.buffer[0] = 15;
-                            Server.CopyBuffer(BitConverter.GetBytes(script.ID), Server.buffer, 9 + nameLen);
+                            Server.CopyBuffer(BitConverter.GetBytes(clan.ID), Server.buffer, 9 + nameLen);
                             foreach (Player target in Server.Players.Values)
                             {
                                 target.Send(Server.ReliableChannel, Server.buffer, 4 + nameLen + 9);
@@ -1061,7 +1061,7 @@ namespace Room
                     case ReceiveMessageType.DestroyClan:
                     {
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (Clans.TryGetValue(id, out Clan clan) && clan.Owner == pll)
+                        if (Clans.TryGetValue(id, out Clan clan) && clan.Owner == sender)
                         {
                             Debug.Log($"Destroy Clan: {clan.Name}");
                             Server.buffer[0] = 19;
@@ -1085,7 +1085,7 @@ namespace Room
                     {
                         Server.buffer[0] = 25;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
-                        if (id == pll.ID && Players.TryGetValue(id, out Player player))
+                        if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
                             player.Character.Abilities = CharacterAbilities.Deserialize(Server.buffer, 5);
 
