@@ -169,8 +169,7 @@ namespace Room
         {
             int index = 0;
 
-            int itemID = id;
-            if (World.Mobs.TryGetValue(itemID, out var mobScript))
+            if (World.Mobs.TryGetValue(id, out var mobScript))
             {
                 Server.sendBuffer[index++] = 11;
                 index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
@@ -189,7 +188,7 @@ namespace Room
 
                 if (mobScript.Health <= 0)
                 {
-                    Debug.Log($"Mob Destroy {{ID:{itemID}}}");
+                    Debug.Log($"Mob Destroy {{ID:{id}}}");
                     index = Server.CopyBuffer(BitConverter.GetBytes(mobScript.Loot.Length), Server.sendBuffer, index);
                     for (int i = 0; i < mobScript.Loot.Length; i++)
                     {
@@ -197,7 +196,7 @@ namespace Room
                         index = Server.CopyBuffer(BitConverter.GetBytes(mobScript.Loot[i].Count), Server.sendBuffer, index);
                     }
 
-                    World.Mobs.Remove(itemID);
+                    World.Mobs.Remove(id);
                     UnityEngine.Object.Destroy(mobScript.gameObject);
 
                     mobScript.OnDead(playerHealth);
@@ -219,8 +218,7 @@ namespace Room
         {
             int index = 0;
 
-            int itemID = id;
-            if (World.Environment.TryGetValue(itemID, out var environmentScript))
+            if (World.Environment.TryGetValue(id, out var environmentScript))
             {
                 Server.sendBuffer[index++] = 5;
                 index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
@@ -233,7 +231,7 @@ namespace Room
                 Server.CopyBuffer(BitConverter.GetBytes(environmentScript.Health), Server.sendBuffer, 5);
                 if (environmentScript.Health <= 0)
                 {
-                    Debug.Log($"Environment Destroy {{ID:{itemID}}}");
+                    Debug.Log($"Environment Destroy {{ID:{id}}}");
                     index = Server.CopyBuffer(BitConverter.GetBytes(environmentScript.Loot.Length), Server.sendBuffer, index);
                     for (int i = 0; i < environmentScript.Loot.Length; i++)
                     {
@@ -241,7 +239,7 @@ namespace Room
                         index = Server.CopyBuffer(BitConverter.GetBytes(environmentScript.Loot[i].Count), Server.sendBuffer, index);
                     }
 
-                    World.Environment.Remove(itemID);
+                    World.Environment.Remove(id);
                     Server.SpawnEnvironment(NetworkResources.Environment[environmentScript.ResourceID]);
                     UnityEngine.Object.Destroy(environmentScript.gameObject);
                 }

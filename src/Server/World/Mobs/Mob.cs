@@ -132,7 +132,7 @@ namespace Room.World_.Mobs_
             {
                 if (Vector2.Distance(Transform.position, TargetPosition) > 0.1f)
                 {
-                    Vector2 vec = (Vector2)(TargetPosition - Transform.position);
+                    Vector2 vec = TargetPosition - Transform.position;
                     Transform.localRotation = Quaternion.RotateTowards(Transform.localRotation, Quaternion.Euler(0, 0, Mathf.Atan2(vec.y, vec.x) * Mathf.Rad2Deg - 90), RotSpeed * Time.deltaTime);
                     Velocity = Transform.up * _speed;
                     if (this.Knockback == Vector3.zero)

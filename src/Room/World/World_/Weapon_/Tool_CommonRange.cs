@@ -50,14 +50,13 @@ public class Tool_CommonRange : Tool
         Vector2 pos = new Vector2(OwnerTransform.position.x + Mathf.Cos(angle) * _attackOffset.y + Mathf.Cos(angle2) * _attackOffset.x,
                                   OwnerTransform.position.y + Mathf.Sin(angle) * _attackOffset.y + Mathf.Sin(angle2) * _attackOffset.x);
         Collider2D[] colliders = Physics2D.OverlapCircleAll(pos, AttackRange, ColliderMask);
-        int bulletId = -1;
         IHealth owner = OwnerTransform.GetComponent<IHealth>();
         foreach (Collider2D collider in colliders)
         {
             IHealth health = collider.GetComponent<IHealth>();
             if (!Equals(owner, health))
             {
-                health.TakeDamage(_strength, pos, bulletId);
+                health.TakeDamage(_strength, pos, -1);
             }
         }
     }

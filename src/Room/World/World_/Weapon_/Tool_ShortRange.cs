@@ -49,10 +49,9 @@ public class Tool_ShortRange : Tool
         Collider2D[] colliders = Physics2D.OverlapBoxAll(new Vector2(OwnerTransform.position.x + Mathf.Cos(angle) * _attackOffset.y + Mathf.Cos(angle2) * _attackOffset.x,
                                                                     OwnerTransform.position.y + Mathf.Sin(angle) * _attackOffset.y + Mathf.Sin(angle2) * _attackOffset.x),
                                                         _attackSize, OwnerTransform.localEulerAngles.z, ColliderMask);
-        int bulletId = -1;
         foreach (Collider2D collider in colliders)
         {
-            collider.GetComponent<IHealth>().TakeDamage(_strength, OwnerTransform.position, bulletId);
+            collider.GetComponent<IHealth>().TakeDamage(_strength, OwnerTransform.position, -1);
         }
     }
 }
