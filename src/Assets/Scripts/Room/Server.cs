@@ -87,7 +87,7 @@ namespace Room
                     case NetworkEventType.DataEvent:
                         if (Server.buffer[0] != 117)
                         {
-                            if (Server.buffer[0] != 1 && Server.buffer[0] != 7)
+                            if (Server.buffer[0] != (byte)ReceiveMessageType.MovePlayer && Server.buffer[0] != (byte)ReceiveMessageType.NoMovePlayer)
                             {
                                 Debug.Log($"Data: {(ReceiveMessageType)Server.buffer[0]}");
                             }
@@ -100,7 +100,7 @@ namespace Room
                         Debug.Log("Listener Connected");
                         Server.Listeners.Add(new Listener(recHost, recConnection));
                         int index = 0;
-                        Server.sendBuffer[index++] = 21;
+                        Server.sendBuffer[index++] = (byte)SendMessageType.GetRoomSettings;
                         index = Server.CopyBuffer(BitConverter.GetBytes(Server.Players.Count), Server.sendBuffer, index);
                         index = Server.CopyBuffer(BitConverter.GetBytes(Server.MaxPlayerCount), Server.sendBuffer, index);
                         Server.Send(Server.sendBuffer, 9, recHost, recConnection, Server.ReliableChannel);
@@ -148,7 +148,7 @@ namespace Room
                 }
             }
 
-            Server.sendBuffer[0] = 3;
+            Server.sendBuffer[0] = (byte)SendMessageType.PlayerLeft;
             Server.CopyBuffer(BitConverter.GetBytes(player.ID), Server.sendBuffer, 1);
             foreach (Player pl in Server.Players.Values)
             {
@@ -156,7 +156,7 @@ namespace Room
             }
 
             int index = 0;
-            Server.sendBuffer[index++] = 21;
+            Server.sendBuffer[index++] = (byte)SendMessageType.GetRoomSettings;
             index = Server.CopyBuffer(BitConverter.GetBytes(Server.Players.Count), Server.sendBuffer, index);
             index = Server.CopyBuffer(BitConverter.GetBytes(Server.MaxPlayerCount), Server.sendBuffer, index);
             for (int i = 0; i < Server.Listeners.Count; i++)
@@ -171,7 +171,7 @@ namespace Room
 
             if (World.Mobs.TryGetValue(id, out var mobScript))
             {
-                Server.sendBuffer[index++] = 11;
+                Server.sendBuffer[index++] = (byte)SendMessageType.MobDamage;
                 index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
                 index += 4;
                 index = Server.CopyBuffer(BitConverter.GetBytes(pos.x), Server.sendBuffer, index);
@@ -220,7 +220,7 @@ namespace Room
 
             if (World.Environment.TryGetValue(id, out var environmentScript))
             {
-                Server.sendBuffer[index++] = 5;
+                Server.sendBuffer[index++] = (byte)SendMessageType.EnvironmentDamage;
                 index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
                 index += 4;
                 index = Server.CopyBuffer(BitConverter.GetBytes(pos.x), Server.sendBuffer, index);
@@ -257,7 +257,7 @@ namespace Room
             if (Server.Players.TryGetValue(ownerID, out var owner) &&
                 owner.Buildings.TryGetValue(id, out var buildingScript))
             {
-                Server.sendBuffer[index++] = 14;
+                Server.sendBuffer[index++] = (byte)SendMessageType.BuildingDamage;
                 index = Server.CopyBuffer(BitConverter.GetBytes(ownerID), Server.sendBuffer, index);
                 index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
                 index += 4;
@@ -330,8 +330,8 @@ namespace Room
 
                             if (host != player.Host || connection != player.Connection)
                             {
-                                Server.sendBuffer[0] = 1;
-                                Server.sendBuffer[1] = 2;
+                                Server.sendBuffer[0] = (byte)SendMessageType.JoinFaild;
+                                Server.sendBuffer[1] = (byte)JoinRoomFaildCause.AccauntUsed;
                                 player.Send(Server.ReliableChannel, Server.sendBuffer, 2);
                             }
 
@@ -350,7 +350,7 @@ namespace Room
                                 }
                             }
 
-                            Server.sendBuffer[0] = 3;
+                            Server.sendBuffer[0] = (byte)SendMessageType.PlayerLeft;
                             Server.CopyBuffer(BitConverter.GetBytes(player.ID), Server.sendBuffer, 1);
                             foreach (Player pl in Server.Players.Values)
                             {
@@ -358,7 +358,7 @@ namespace Room
                             }
 
                             int index = 0;
-                            Server.sendBuffer[index++] = 21;
+                            Server.sendBuffer[index++] = (byte)SendMessageType.GetRoomSettings;
                             index = Server.CopyBuffer(BitConverter.GetBytes(Server.Players.Count), Server.sendBuffer, index);
                             index = Server.CopyBuffer(BitConverter.GetBytes(Server.MaxPlayerCount), Server.sendBuffer, index);
                             for (int i = 0; i < Server.Listeners.Count; i++)
@@ -396,14 +396,14 @@ namespace Room
                     }
                     int messageLength = 33 + Players.Count * (40 + CharacterAbilities.DataSize) + nicknamesLength + World.BufferSize + buildingsLength + clanLength;
                     int index = 0;
-                    Server.sendBuffer[index++] = 0;
+                    Server.sendBuffer[index++] = (byte)SendMessageType.Joined;
                     index = Server.CopyBuffer(BitConverter.GetBytes(player.ID), Server.sendBuffer, index);
                     index = Server.CopyBuffer(BitConverter.GetBytes(Server.Players.Count), Server.sendBuffer, index);
 
                     byte[] nickBytes = Encoding.UTF8.GetBytes(nickname);
                     byte[] bufferNew = new byte[nickBytes.Length + 29];
                     int newBufferIndex = 0;
-                    bufferNew[newBufferIndex++] = 2;
+                    bufferNew[newBufferIndex++] = (byte)SendMessageType.NewPlayer;
                     newBufferIndex = Server.CopyBuffer(BitConverter.GetBytes(player.ID), bufferNew, newBufferIndex);
                     newBufferIndex = Server.CopyBuffer(BitConverter.GetBytes(player.AccountID), bufferNew, newBufferIndex);
                     newBufferIndex = Server.CopyBuffer(BitConverter.GetBytes(nickBytes.Length), bufferNew, newBufferIndex);
@@ -500,7 +500,7 @@ namespace Room
                     
                     Server.Players.Add(player.ID, player);
                     index = 0;
-                    Server.sendBuffer[index++] = 21;
+                    Server.sendBuffer[index++] = (byte)SendMessageType.GetRoomSettings;
                     index = Server.CopyBuffer(BitConverter.GetBytes(Server.Players.Count), Server.sendBuffer, index);
                     index = Server.CopyBuffer(BitConverter.GetBytes(Server.MaxPlayerCount), Server.sendBuffer, index);
                     for (int i = 0; i < Server.Listeners.Count; i++)
@@ -511,8 +511,8 @@ namespace Room
                 else
                 {
                     int index = 0;
-                    Server.sendBuffer[index++] = 1;
-                    Server.sendBuffer[index++] = 0;
+                    Server.sendBuffer[index++] = (byte)SendMessageType.JoinFaild;
+                    Server.sendBuffer[index++] = (byte)JoinRoomFaildCause.NoFreeSeats;
                     Server.Send(Server.sendBuffer, 2, host, connection, Server.ReliableChannel);
                 }
             }
@@ -531,14 +531,14 @@ namespace Room
                 else
                 {
                     int index = 0;
-                    Server.sendBuffer[index++] = 1;
-                    Server.sendBuffer[index++] = 1;
+                    Server.sendBuffer[index++] = (byte)SendMessageType.JoinFaild;
+                    Server.sendBuffer[index++] = (byte)JoinRoomFaildCause.CantReconnect;
                     Server.Send(Server.sendBuffer, 2, host, connection, Server.ReliableChannel);
                 }
             }
             else if (msgType.Equals(ReceiveMessageType.GetPing))
             {
-                Server.sendBuffer[0] = 23;
+                Server.sendBuffer[0] = (byte)SendMessageType.GetPing;
                 Server.Send(Server.sendBuffer, 1, host, connection, Server.ReliableChannel);
             }
 
@@ -686,7 +686,7 @@ namespace Room
                         break;
                     }
                     case ReceiveMessageType.PlayerAnimation:
-                        Server.buffer[0] = 7;
+                        Server.buffer[0] = (byte)SendMessageType.PlayerAnimation;
                         foreach (Player target in Server.Players.Values)
                         {
                             target.Send(Server.ReliableChannel, Server.buffer, 6);
@@ -694,7 +694,7 @@ namespace Room
 
                         break;
                     case ReceiveMessageType.MobAnimation:
-                        Server.buffer[0] = 12;
+                        Server.buffer[0] = (byte)SendMessageType.MobAnimation;
                         foreach (Player target in Server.Players.Values)
                         {
                             target.Send(Server.ReliableChannel, Server.buffer, 9);
@@ -703,7 +703,7 @@ namespace Room
                         break;
                     case ReceiveMessageType.PlayerTool:
                     {
-                        Server.buffer[0] = 6;
+                        Server.buffer[0] = (byte)SendMessageType.PlayerTool;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
                         if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
@@ -762,7 +762,7 @@ namespace Room
                                 UnityEngine.Object.Destroy(environmentScript.gameObject);
                             }
 
-                            Server.buffer[0] = 5;
+                            Server.buffer[0] = (byte)SendMessageType.EnvironmentDamage;
                             foreach (Player target in Server.Players.Values)
                             {
                                 target.Send(Server.ReliableChannel, Server.buffer, len);
@@ -801,7 +801,7 @@ namespace Room
 
                                 World.Mobs.Remove(id);
                                 UnityEngine.Object.Destroy(mobScript.gameObject);
-                                Server.buffer[0] = 11;
+                                Server.buffer[0] = (byte)SendMessageType.MobDamage;
                                 foreach (Player target in Server.Players.Values)
                                 {
                                     target.Send(Server.ReliableChannel, Server.buffer, len);
@@ -810,7 +810,7 @@ namespace Room
                             }
                             else
                             {
-                                Server.buffer[0] = 11;
+                                Server.buffer[0] = (byte)SendMessageType.MobDamage;
                                 foreach (Player target in Server.Players.Values)
                                 {
                                     target.Send(Server.ReliableChannel, Server.buffer, len);
@@ -830,7 +830,7 @@ namespace Room
                     }
                     case ReceiveMessageType.PlayerDamage:
                     {
-                        Server.buffer[0] = 8;
+                        Server.buffer[0] = (byte)SendMessageType.PlayerDamage;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
                         if (Players.TryGetValue(id, out Player player) && player.Character.Health > 0)
                         {
@@ -858,7 +858,7 @@ namespace Room
                     }
                     case ReceiveMessageType.ChatMessage:
                     {
-                        Server.buffer[0] = 20;
+                        Server.buffer[0] = (byte)SendMessageType.ChatMessage;
                         int len = BitConverter.ToInt32(Server.buffer, 5) + 9;
                         foreach (Player target in Server.Players.Values)
                         {
@@ -898,7 +898,7 @@ namespace Room
                                     UnityEngine.Object.Destroy(buildingScript.gameObject);
                                 }
 
-                                Server.buffer[0] = 14;
+                                Server.buffer[0] = (byte)SendMessageType.BuildingDamage;
                                 foreach (Player target in Server.Players.Values)
                                 {
                                     target.Send(Server.ReliableChannel, Server.buffer, len);
@@ -910,7 +910,7 @@ namespace Room
                     }
                     case ReceiveMessageType.PlayerHeal:
                     {
-                        Server.buffer[0] = 9;
+                        Server.buffer[0] = (byte)SendMessageType.PlayerHeal;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
 
                         if (id == sender.ID && Players.TryGetValue(id, out Player player))
@@ -929,7 +929,7 @@ namespace Room
                     }
                     case ReceiveMessageType.CreateBuilding:
                     {
-                        Server.buffer[0] = 13;
+                        Server.buffer[0] = (byte)SendMessageType.CreateBuilding;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
                         if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
@@ -969,7 +969,7 @@ namespace Room
                         {
                             player.Character.gameObject.SetActive(true);
                             player.Character.Init(id, NetworkResources.SkinHealths[player.SkinID]);
-                            Server.buffer[0] = 10;
+                            Server.buffer[0] = (byte)SendMessageType.PlayerRespawn;
                             Server.CopyBuffer(BitConverter.GetBytes(Players[id].Character.Transform.position.x),
                                 Server.buffer, 5);
                             Server.CopyBuffer(BitConverter.GetBytes(Players[id].Character.Transform.position.y),
@@ -996,7 +996,7 @@ namespace Room
                                     clan.Members.Add(player);
                                     player.Clan = clan;
                                     Debug.Log($"Accept Clan {{Player:{player.Nickname}}} {{Clan {clan.Name}}}");
-                                    Server.buffer[0] = 17;
+                                    Server.buffer[0] = (byte)SendMessageType.JoinedClan;
                                     foreach (Player target in Server.Players.Values)
                                     {
                                         target.Send(Server.ReliableChannel, Server.buffer, 9);
@@ -1016,7 +1016,7 @@ namespace Room
                             if (Clans.TryGetValue(clanID, out var clan))
                             {
                                 Debug.Log($"Join Clan {{Player:{player.Nickname}}} {{Clan {Clans[clanID].Name}}}");
-                                Server.buffer[0] = 16;
+                                Server.buffer[0] = (byte)SendMessageType.JoinClan;
                                 clan.Owner.Send(Server.ReliableChannel, Server.buffer, 5);
                             }
                         }
@@ -1029,7 +1029,7 @@ namespace Room
                         {
                             player.Clan.Members.Remove(player);
                             player.Clan = null;
-                            Server.buffer[0] = 18;
+                            Server.buffer[0] = (byte)SendMessageType.LeaveClan;
                             foreach (Player target in Server.Players.Values)
                             {
                                 target.Send(Server.ReliableChannel, Server.buffer, 5);
@@ -1047,7 +1047,7 @@ namespace Room
                             Clan clan = new Clan(name, player);
                             Clans.Add(clan.ID, clan);
                             Debug.Log($"Creating Clan {{Name:{name}}} {{Owner {Players[id].Nickname}}}");
-                            Server.buffer[0] = 15;
+                            Server.buffer[0] = (byte)SendMessageType.ClanCreated;
                             Server.CopyBuffer(BitConverter.GetBytes(clan.ID), Server.buffer, 9 + nameLen);
                             foreach (Player target in Server.Players.Values)
                             {
@@ -1062,7 +1062,7 @@ namespace Room
                         if (Clans.TryGetValue(id, out Clan clan) && clan.Owner == sender)
                         {
                             Debug.Log($"Destroy Clan: {clan.Name}");
-                            Server.buffer[0] = 19;
+                            Server.buffer[0] = (byte)SendMessageType.DestroyClan;
                             foreach (Player target in Server.Players.Values)
                             {
                                 target.Send(Server.ReliableChannel, Server.buffer, 5);
@@ -1081,7 +1081,7 @@ namespace Room
                     }
                     case ReceiveMessageType.ChangeAbilitys:
                     {
-                        Server.buffer[0] = 25;
+                        Server.buffer[0] = (byte)SendMessageType.ChangeAbilitys;
                         int id = BitConverter.ToInt32(Server.buffer, 1);
                         if (id == sender.ID && Players.TryGetValue(id, out Player player))
                         {
@@ -1101,7 +1101,7 @@ namespace Room
         public static void SendCreateBullet(int resourceID, float pos_x, float pos_y, float rotation, int ownerID, ObjectType ownerType)
         {
             int index = 0;
-            sendBuffer[index++] = 22;
+            sendBuffer[index++] = (byte)SendMessageType.CreateBullet;
             index = CopyBuffer(BitConverter.GetBytes(resourceID), sendBuffer, index);
             index = CopyBuffer(BitConverter.GetBytes(pos_x), sendBuffer, index);
             index = CopyBuffer(BitConverter.GetBytes(pos_y), sendBuffer, index);
@@ -1131,7 +1131,7 @@ namespace Room
         public static void SendMobAnimation(int id, int animation)
         {
             int index = 0;
-            sendBuffer[index++] = 12;
+            sendBuffer[index++] = (byte)SendMessageType.MobAnimation;
             index = CopyBuffer(BitConverter.GetBytes(id), sendBuffer, index);
             index = CopyBuffer(BitConverter.GetBytes(animation), sendBuffer, index);
             foreach (Player target in Server.Players.Values)
@@ -1143,7 +1143,7 @@ namespace Room
         public static void SendPlayerDamage(int id, int damage, Vector2 pos, float knockBackForce)
         {
             int index = 0;
-            Server.sendBuffer[index++] = 8;
+            Server.sendBuffer[index++] = (byte)SendMessageType.PlayerDamage;
             index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
             if (Players.TryGetValue(id, out Player player))
             {
@@ -1175,7 +1175,7 @@ namespace Room
         public static void SendMobRPC(int id, int funcID, byte[] buf = null, int bufLength = 0)
         {
             int index = 0;
-            Server.sendBuffer[index++] = 26;
+            Server.sendBuffer[index++] = (byte)SendMessageType.MobRPC;
             index = Server.CopyBuffer(BitConverter.GetBytes(id), Server.sendBuffer, index);
             index = Server.CopyBuffer(BitConverter.GetBytes(funcID), Server.sendBuffer, index);
             index = Server.CopyBuffer(BitConverter.GetBytes(bufLength), Server.sendBuffer, index);
@@ -1190,7 +1190,7 @@ namespace Room
         public static void SendSpawnMob(Mob mob)
         {
             int index = 0;
-            Server.sendBuffer[index++] = 27;
+            Server.sendBuffer[index++] = (byte)SendMessageType.SpawnMob;
             index = Server.CopyBuffer(BitConverter.GetBytes(mob.ID), Server.sendBuffer, index);
             index = Server.CopyBuffer(BitConverter.GetBytes(mob.ResourceID), Server.sendBuffer, index);
             index = Server.CopyBuffer(BitConverter.GetBytes(mob.Transform.localScale.x), Server.sendBuffer, index);
@@ -1213,7 +1213,7 @@ namespace Room
         public static void SendSpawnEnvironment(Environment environment)
         {
             int index = 0;
-            Server.sendBuffer[index++] = 28;
+            Server.sendBuffer[index++] = (byte)SendMessageType.SpawnEnvironment;
             index = Server.CopyBuffer(BitConverter.GetBytes(environment.ID), Server.sendBuffer, index);
             index = Server.CopyBuffer(BitConverter.GetBytes(environment.ResourceID), Server.sendBuffer, index);
             index = Server.CopyBuffer(BitConverter.GetBytes(environment.Transform.localScale.x), Server.sendBuffer, index);
@@ -1238,7 +1238,7 @@ namespace Room
         public static void SendSpawnStatue(Statue statue)
         {
             int index = 0;
-            sendBuffer[index++] = 29;
+            sendBuffer[index++] = (byte)SendMessageType.SpawnStatue;
             index = CopyBuffer(BitConverter.GetBytes(statue.ID), sendBuffer, index);
             index = CopyBuffer(BitConverter.GetBytes(statue.ResourceID), sendBuffer, index);
             index = CopyBuffer(BitConverter.GetBytes(statue.transform.position.x), sendBuffer, index);
@@ -1252,7 +1252,7 @@ namespace Room
         public static void SendStatueChangeTarget(int statueId, int playerId)
         {
             int index = 0;
-            sendBuffer[index++] = 30;
+            sendBuffer[index++] = (byte)SendMessageType.StatueChangeTarget;
             index = CopyBuffer(BitConverter.GetBytes(statueId), sendBuffer, index);
             index = CopyBuffer(BitConverter.GetBytes(playerId), sendBuffer, index);
             foreach (Player target in Server.Players.Values)
@@ -1264,7 +1264,7 @@ namespace Room
         public static void SendDestroyStatue(int statueId)
         {
             int index = 0;
-            sendBuffer[index++] = 31;
+            sendBuffer[index++] = (byte)SendMessageType.DestroyStatue;
             index = CopyBuffer(BitConverter.GetBytes(statueId), sendBuffer, index);
             foreach (Player target in Server.Players.Values)
             {
@@ -1295,7 +1295,7 @@ namespace Room
             }
             int messageLength = 21 + Players.Count * (40 + CharacterAbilities.DataSize) + nicknamesLength + World.BufferSize + buildingsLength + clanLength;
             int index = 0;
-            Server.sendBuffer[index++] = 32;
+            Server.sendBuffer[index++] = (byte)SendMessageType.Reconnect;
             index = Server.CopyBuffer(BitConverter.GetBytes(Server.Players.Count), Server.sendBuffer, index);
             foreach (Player pl in Server.Players.Values)
             {
