@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Room.Tests
 {
-    /// <summary>Jobs 5 to 15: what a joined player asks, answered as Server.ExecuteRequest writes it.</summary>
+    /// <summary>What a joined player asks, answered as Server.ExecuteRequest writes it.</summary>
     public class RequestTests
     {
         private static int ReadMoves(Reader move, Func<int, bool> wanted)

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Room.Tests
 {
-    /// <summary>Jobs 1 to 4: the start, room info, join and ping, over both hosts.</summary>
+    /// <summary>The start, room info, join and ping, over both hosts.</summary>
     public class StartTests
     {
         /// <summary>Reads a player's record in Joined or Reconnect; returns its id.</summary>

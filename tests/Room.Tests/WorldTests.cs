@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Room.Tests
 {
-    /// <summary>Jobs 14 and 16 to 19: what the world does with nobody asking, seen by a joined client.</summary>
+    /// <summary>What the world does with nobody asking, seen by a joined client.</summary>
     public class WorldTests
     {
         private static bool Rpc(Reader r, int mob, int function) => r.IntAt(1) == mob && r.IntAt(5) == function;
