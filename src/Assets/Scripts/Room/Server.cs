@@ -561,7 +561,7 @@ namespace Room
                             player.HasConnection = true;
                             player.MovesCount++;
                             player.AllPing +=
-                                (int)(DateTime.Now - Server.Players[id].lastMoveTime).TotalMilliseconds;
+                                (int)(DateTime.Now - player.lastMoveTime).TotalMilliseconds;
                             player.lastMoveTime = DateTime.Now;
                             float pos_x = player.Character.Transform.position.x;
                             float pos_y = player.Character.Transform.position.y;
@@ -918,7 +918,7 @@ namespace Room
                             int health = BitConverter.ToInt32(Server.buffer, 5);
                             player.Character.Health += health;
 
-                            Server.CopyBuffer(BitConverter.GetBytes(Players[id].Character.Health), Server.buffer, 5);
+                            Server.CopyBuffer(BitConverter.GetBytes(player.Character.Health), Server.buffer, 5);
                             foreach (Player target in Server.Players.Values)
                             {
                                 target.Send(Server.ReliableChannel, Server.buffer, 9);
@@ -952,7 +952,7 @@ namespace Room
                                 script.Init(pos, rot, player);
                                 Server.CopyBuffer(BitConverter.GetBytes(script.ID), Server.buffer, 21);
 
-                                Players[id].Buildings.Add(script.ID, script);
+                                player.Buildings.Add(script.ID, script);
                                 foreach (Player target in Server.Players.Values)
                                 {
                                     target.Send(Server.ReliableChannel, Server.buffer, 25);
@@ -970,9 +970,9 @@ namespace Room
                             player.Character.gameObject.SetActive(true);
                             player.Character.Init(id, NetworkResources.SkinHealths[player.SkinID]);
                             Server.buffer[0] = (byte)SendMessageType.PlayerRespawn;
-                            Server.CopyBuffer(BitConverter.GetBytes(Players[id].Character.Transform.position.x),
+                            Server.CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.x),
                                 Server.buffer, 5);
-                            Server.CopyBuffer(BitConverter.GetBytes(Players[id].Character.Transform.position.y),
+                            Server.CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.y),
                                 Server.buffer, 9);
                             foreach (Player target in Server.Players.Values)
                             {
@@ -1046,7 +1046,7 @@ namespace Room
                         {
                             Clan clan = new Clan(name, player);
                             Clans.Add(clan.ID, clan);
-                            Debug.Log($"Creating Clan {{Name:{name}}} {{Owner {Players[id].Nickname}}}");
+                            Debug.Log($"Creating Clan {{Name:{name}}} {{Owner {player.Nickname}}}");
                             Server.buffer[0] = (byte)SendMessageType.ClanCreated;
                             Server.CopyBuffer(BitConverter.GetBytes(clan.ID), Server.buffer, 9 + nameLen);
                             foreach (Player target in Server.Players.Values)
